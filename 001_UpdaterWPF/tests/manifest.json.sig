@@ -1,0 +1,21 @@
+-----BEGIN PGP SIGNED MESSAGE-----
+Hash: SHA512
+
+{
+  "version": "1.0.0",
+  "files": []
+}
+-----BEGIN PGP SIGNATURE-----
+
+iQGzBAEBCgAdFiEElGuuKd+mK+YCYtg/RN+OtCXpWlgFAmsetcsACgkQRN+OtCXp
+WlhtbQv+OyGL1WIUw6R3HJmT6PJA4kGiVkyXHevS9wMdrqSVow+c4Mfv/PbyqmpJ
+6iAHbZSXbRjsBXgpAlsuvQTlzhsyNHgnRnzsUjuDqa66vuGZw9xExU4sXoQqvS/R
+RUC+JenOSHDDhQa1y9OO+dh4g8rrXjMG/P6zUtRJ95QQDz1Id/mk0NuzGWWc01CE
+1nqMHAUTQACqtdh64cgE7zmoJVRx8XFKyaB8FkeuGzXcZd1DpH3eyeGyRYz6gsxP
+tQaWaPkyL4l1QGJk6+YiWVTh0pANVPF2NIcuK55fMyxiKuMtqiD3EFrVRn1LkTzU
+2/wLeiGRH4OTWaNlbCpxHTQfG/mcMp/R7vk+zcUajPVR2FhLA17OZ+mHqiQgZ794
+rljIfpJ/kuUgzPZk6j/vuEcIwbUnx49D3TP4759gzmJSda/lmbbjCXqsnS7MPrpE
+kvhRniwqzZ5Rm4CaA3ahPfceXdTNBHU7HIpnb3SMSAjoNeCKSZo7x7Xyfv7JKJR2
++zMXMrBR
+=36Wt
+-----END PGP SIGNATURE-----
