@@ -43,7 +43,7 @@ namespace AutoUpdater
                 "launcher_settings.json");
 
             string domain = forceUpdate ? "launcher-updates.example" : args[0];
-            string protocol = "http://";
+            string protocol = "https://";
             string url = $"{protocol}{domain}/launcher/";
 
             string zipFileName = "WELNEZO_Launcher.zip";
@@ -230,9 +230,13 @@ namespace AutoUpdater
                     bool isUpdaterFile = entry.FullName.Equals("WELNEZO-Launcher-Updater.exe", StringComparison.OrdinalIgnoreCase) ||
                                          entry.FullName.Equals("WELNEZO-Launcher-Updater.dll", StringComparison.OrdinalIgnoreCase);
 
-                    string destinationFilePath = isUpdaterFile
+                    string destinationFilePath = Path.GetFullPath(isUpdaterFile
                         ? Path.Combine(autoUpdaterPath, entry.FullName)
-                        : Path.Combine(destinationPath, entry.FullName);
+                        : Path.Combine(destinationPath, entry.FullName));
+
+                    // Refuse names such as "../file" or absolute paths that would land outside the temp folder
+                    if (!destinationFilePath.StartsWith(Path.GetFullPath(destinationPath) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                        throw new IOException($"Zip entry {entry.FullName} is outside the extraction folder.");
 
                     if (isUpdaterFile)
                         DisplayColoredMessageLine($"^4Extracting auto updater file: ^2{entry.FullName}");

@@ -3,8 +3,11 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -23,7 +26,7 @@ namespace AutoUpdater.Tests
             string settingsPath = Path.Combine(launcherFolder, "launcher_settings.json");
             File.WriteAllText(settingsPath, "{\"Volume\": 7}");
             File.WriteAllText(Path.Combine(launcherFolder, "data.txt"), "old");
-            byte[] package = BuildPackage();
+            byte[] package = BuildPackage("data.txt");
 
             using (var server = new PackageServer(package))
             {
@@ -71,6 +74,22 @@ namespace AutoUpdater.Tests
         }
 
         [Fact]
+        public void EntryOutsideTheTempFolderFailsTheUpdate()
+        {
+            string launcherFolder = Directory.CreateTempSubdirectory().FullName;
+            string tempFolder = Directory.CreateTempSubdirectory().FullName;
+
+            using (var server = new PackageServer(BuildPackage("../data.txt")))
+            {
+                string output = RunUpdater(launcherFolder, tempFolder, server.Host, "unused");
+
+                Assert.Contains("Update process failed!", output);
+            }
+            Assert.False(File.Exists(Path.Combine(tempFolder, "DalleBex", "data.txt")));
+            Assert.False(File.Exists(Path.Combine(launcherFolder, LauncherFileName)));
+        }
+
+        [Fact]
         public void JsonFileCreatesMissingFileAndConvertsStoredNumbers()
         {
             string folder = Directory.CreateTempSubdirectory().FullName;
@@ -87,14 +106,14 @@ namespace AutoUpdater.Tests
             Assert.Equal(9, loaded.GetField("Missing", 9));
         }
 
-        private static byte[] BuildPackage()
+        private static byte[] BuildPackage(string dataEntryName)
         {
             using (var stream = new MemoryStream())
             {
                 using (var archive = new ZipArchive(stream, ZipArchiveMode.Create))
                 {
                     archive.CreateEntryFromFile(Path.Combine(AppContext.BaseDirectory, LauncherFileName), LauncherFileName);
-                    AddEntry(archive, "data.txt", "new");
+                    AddEntry(archive, dataEntryName, "new");
                     AddEntry(archive, "WELNEZO-Launcher-Updater.exe", "updater");
                     AddEntry(archive, "WELNEZO-Launcher-Updater.dll", "updater");
                 }
@@ -125,6 +144,7 @@ namespace AutoUpdater.Tests
                 startInfo.ArgumentList.Add(arg);
             }
             startInfo.Environment["TMPDIR"] = tempDirectory;
+            startInfo.Environment["SSL_CERT_FILE"] = PackageServer.CertificateFile;
 
             using (Process process = Process.Start(startInfo))
             {
@@ -135,10 +155,14 @@ namespace AutoUpdater.Tests
             }
         }
 
-        // Serves the package at /launcher/WELNEZO_Launcher.zip on 127.0.0.1, or answers 404 when there is none.
+        // Serves the package at /launcher/WELNEZO_Launcher.zip over HTTPS on 127.0.0.1, or answers 404 when there
+        // is none. Its self-signed certificate is trusted only by the updaters that RunUpdater starts.
         private sealed class PackageServer : IDisposable
         {
-            private readonly HttpListener listener = new HttpListener();
+            public static readonly string CertificateFile = Path.Combine(Directory.CreateTempSubdirectory().FullName, "server.pem");
+            private static readonly X509Certificate2 Certificate = CreateCertificate();
+
+            private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             private readonly byte[] package;
 
             public string Host { get; }
@@ -146,44 +170,70 @@ namespace AutoUpdater.Tests
             public PackageServer(byte[] package)
             {
                 this.package = package;
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                Host = $"127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-                probe.Stop();
-                listener.Prefixes.Add($"http://{Host}/");
                 listener.Start();
+                Host = $"127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
                 Task.Run(Serve);
+            }
+
+            private static X509Certificate2 CreateCertificate()
+            {
+                using (RSA key = RSA.Create(2048))
+                {
+                    var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                    var names = new SubjectAlternativeNameBuilder();
+                    names.AddIpAddress(IPAddress.Loopback);
+                    request.CertificateExtensions.Add(names.Build());
+                    X509Certificate2 certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+                    File.WriteAllText(CertificateFile, certificate.ExportCertificatePem());
+                    return certificate;
+                }
             }
 
             private async Task Serve()
             {
                 while (true)
                 {
-                    HttpListenerContext context;
+                    TcpClient client;
                     try
                     {
-                        context = await listener.GetContextAsync();
+                        client = await listener.AcceptTcpClientAsync();
                     }
                     catch (Exception)
                     {
                         return;
                     }
-                    if (package != null && context.Request.Url.AbsolutePath == "/launcher/WELNEZO_Launcher.zip")
+                    using (client)
+                    using (var tls = new SslStream(client.GetStream()))
                     {
-                        context.Response.ContentLength64 = package.Length;
-                        await context.Response.OutputStream.WriteAsync(package, 0, package.Length);
+                        try
+                        {
+                            // A plain HTTP request fails here, and the updater gets no package.
+                            await tls.AuthenticateAsServerAsync(Certificate);
+                            var reader = new StreamReader(tls);
+                            string requestLine = await reader.ReadLineAsync();
+                            while (!string.IsNullOrEmpty(await reader.ReadLineAsync()))
+                            {
+                            }
+                            bool found = package != null && requestLine.StartsWith("GET /launcher/WELNEZO_Launcher.zip ");
+                            string head = found
+                                ? $"HTTP/1.1 200 OK\r\nContent-Length: {package.Length}\r\nConnection: close\r\n\r\n"
+                                : "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n";
+                            await tls.WriteAsync(Encoding.ASCII.GetBytes(head));
+                            if (found)
+                            {
+                                await tls.WriteAsync(package);
+                            }
+                        }
+                        catch (Exception)
+                        {
+                        }
                     }
-                    else
-                    {
-                        context.Response.StatusCode = 404;
-                    }
-                    context.Response.Close();
                 }
             }
 
             public void Dispose()
             {
-                listener.Close();
+                listener.Stop();
             }
         }
     }
