@@ -156,12 +156,19 @@ namespace AutoUpdater
                         await fs.WriteAsync(buffer, 0, bytesRead);
                         totalBytesRead += bytesRead;
 
+                        // Without a Content-Length the progress is shown once the download ends
+                        if (totalBytes < 0)
+                            continue;
+
                         var progressPercentage = ((double)totalBytesRead / totalBytes) * 100;
                         if (progressPercentage >= 100)
                             DisplayColoredMessage($"\r^4Downloading launcher update: ^5{Math.Round(progressPercentage)}%\n");
                         else
                             DisplayColoredMessage($"\r^4Downloading launcher update: ^2{Math.Round(progressPercentage)}%");
                     }
+
+                    if (totalBytes < 0)
+                        DisplayColoredMessage("\r^4Downloading launcher update: ^5100%\n");
                 }
             }
         }
@@ -250,8 +257,9 @@ namespace AutoUpdater
                         Directory.CreateDirectory(destinationDir);
                     }
 
-                    // Extract and overwrite the file
-                    entry.ExtractToFile(destinationFilePath, overwrite: true);
+                    // Extract and overwrite the file; a folder entry only needs the directory above
+                    if (entry.Name.Length > 0)
+                        entry.ExtractToFile(destinationFilePath, overwrite: true);
                 }
             }
         }
