@@ -25,12 +25,12 @@ public class SupplyManifestService
 
         try
         {
-            HttpResponseMessage manifestHttpReponse = await _httpClient.GetAsync(manifestEndpointAddress);
+            HttpResponseMessage manifestHttpResponse = await _httpClient.GetAsync(manifestEndpointAddress);
             // A non-success status throws here and reaches the catch, so an error body is never
             // verified.
-            manifestHttpReponse.EnsureSuccessStatusCode();
+            manifestHttpResponse.EnsureSuccessStatusCode();
 
-            string signedManifestJson = await manifestHttpReponse.Content.ReadAsStringAsync();
+            string signedManifestJson = await manifestHttpResponse.Content.ReadAsStringAsync();
             string signedJsonTextFilePath = Path.Combine(Path.GetTempPath(), "manifest-signed-json.txt");
             string jsonManifestFilePath = Path.Combine(Path.GetTempPath(), "manifest.json");
 
