@@ -117,7 +117,7 @@ namespace AutoUpdater
                     string fileName = Path.GetFileName(file);
 
                     // Check if the file is in the exempt list
-                    if (!Array.Exists(exemptFiles, file => file.Equals(fileName, StringComparison.OrdinalIgnoreCase)))
+                    if (!Array.Exists(exemptFiles, exemptFile => exemptFile.Equals(fileName, StringComparison.OrdinalIgnoreCase)))
                     {
                         // Attempt to delete the file
                         File.Delete(file);
